@@ -1,0 +1,6 @@
+namespace MediaBridge.Models;
+
+/// <summary>
+/// Number of media files found so far while a scan runs.
+/// </summary>
+public sealed record GalleryScanProgress(uint FoundCount);
