@@ -29,6 +29,15 @@ public partial class DeleteConfirmationWindow : Window
         ContentRendered += OnContentRendered;
     }
 
+    /// <summary>
+    /// Once the dialog is shown, keyboard focus starts on the safe No button.
+    /// </summary>
+    private void OnContentRendered(object? sender, EventArgs e)
+    {
+        ContentRendered -= OnContentRendered;
+        NoButton.Focus();
+    }
+
     private void YesButton_Click(object sender, RoutedEventArgs e)
     {
         DialogResult = true;

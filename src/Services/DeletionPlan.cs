@@ -1,3 +1,4 @@
+using System.IO;
 using MediaBridge.Models;
 
 namespace MediaBridge.Services;

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Linq.Expressions;
 using System.Runtime.InteropServices;
 using System.Text.Json;
+using MediaBridge.Models;
 
 namespace MediaBridge.Services;
 
@@ -152,7 +153,7 @@ internal static partial class ShellDeleteWorker
             yield return Path.ChangeExtension(name, ".JPEG");
         }
 
-        foreach (string related in GetRelatedNames(name, true).Where(IsMediaAssetComponent))
+        foreach (string related in GetRelatedNames(name, true).Where(GalleryMediaItem.IsSupportedAssetFile))
         {
             // AAE sidecars are left out of the interchange names.
             if (!Path.GetExtension(related).Equals(".AAE", StringComparison.OrdinalIgnoreCase))

@@ -37,7 +37,7 @@ internal static partial class ShellDeleteWorker
             response = new ShellDeleteWorkerBatchResponse(
                 [],
                 "worker-startup=" + exception.GetBaseException().Message,
-                CleanupRequired: false);
+                WasCanceled: false);
             exitCode = 2;
         }
 
@@ -64,7 +64,7 @@ internal static partial class ShellDeleteWorker
             return new ShellDeleteWorkerBatchResponse(
                 [],
                 "worker-noop=true",
-                CleanupRequired: false);
+                WasCanceled: false);
         }
 
         var stopwatch = Stopwatch.StartNew();
@@ -171,7 +171,7 @@ internal static partial class ShellDeleteWorker
                 try
                 {
                     var batch = ShellFileOperation.Delete(
-                        resolved.Select(static target => new ShellFileOperationItem(target.Item.Id, target.Kind, target.Target)).ToArray(),
+                        resolved.Select(static target => new ShellFileOperationItem(target.Target.Item, target.Target.Name, target.Item.Id)).ToArray(),
                         static () => false,
                         request.AllowComplexTargets,
                         ReportProgress);
@@ -259,7 +259,7 @@ internal static partial class ShellDeleteWorker
                     ? response
                     : new ShellDeleteWorkerItemResponse(item.Id, true)).ToArray(),
                 string.Join("; ", trace),
-                CleanupRequired: false);
+                WasCanceled: false);
         }
         catch (Exception exception)
         {
@@ -271,7 +271,7 @@ internal static partial class ShellDeleteWorker
             return new ShellDeleteWorkerBatchResponse(
                 request.Items.Select(item => CreateFailure(item, stage, exception, trace.TakeLast(8))).ToArray(),
                 string.Join("; ", trace),
-                CleanupRequired: false);
+                WasCanceled: false);
         }
         finally
         {
@@ -309,7 +309,7 @@ internal static partial class ShellDeleteWorker
             ?? throw new InvalidOperationException(LocalizationService.Get("ShellDeviceUnavailable"));
         // The storage folder is looked up by its exact shown name. It must be a single directory
         // child.
-        var storage = FindUniqueChild(iphoneFolder, "Internal Storage", directoryOnly: true)
+        var storage = FindUniqueChild(iphoneFolder, "Internal Storage", requireFolder: true)
             ?? throw new DirectoryNotFoundException(LocalizationService.Get("ShellStorageNotFound"));
         trace.Add("internal-storage=found");
         return ((dynamic)storage).GetFolder

@@ -30,7 +30,12 @@ internal sealed record ShellDeleteWorkerBatchResponse(
 internal sealed record ShellDeleteWorkerItemResponse(
     string Id,
     bool Deleted,
-    string? Error,
-    string? Stage,
-    string? Code,
-    string? Diagnostic);
+    string? Error = null,
+    string? Stage = null,
+    string? Code = null,
+    string? Diagnostic = null);
+
+/// <summary>
+/// One progress line of the worker: the stage reached and, while items are handled, the item's id.
+/// </summary>
+internal sealed record ShellDeleteWorkerProgress(string Stage, string? ItemId);

@@ -217,8 +217,8 @@ public sealed class ShellMediaDeletionService
                     ? TimeSpan.Zero
                     : finalAttempt ? _finalVerification : _initialVerification,
                 cancellationToken: CancellationToken.None,
-                waitCancellationToken: cancellationToken,
-                waitForDevicePaths: waitForItems);
+                stopWaiting: cancellationToken,
+                waitForItems: waitForItems);
             wasCanceled |= cancellationToken.IsCancellationRequested;
             diagnostic.Add(
                 $"selection={eligible.Count}; complex={allowComplex}; final={finalAttempt}; " +

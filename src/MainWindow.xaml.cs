@@ -1,0 +1,8 @@
+namespace MediaBridge;
+public partial class MainWindow
+{
+    public MainWindow()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,6 @@
+// SCAFFOLD: replaced by the real implementation.
+namespace MediaBridge.Models;
+internal static class AppleProductCatalog
+{
+    internal static string GetFriendlyModelName(string productType) => throw new NotImplementedException();
+}

@@ -1,0 +1,5 @@
+// SCAFFOLD: replaced by the real implementation.
+namespace MediaBridge.ViewModels;
+public sealed class MainViewModel
+{
+}
