@@ -20,6 +20,7 @@ public partial class AboutWindow
         var version = Assembly.GetExecutingAssembly().GetName().Version;
         var shortVersion = version is null ? "—" : $"{version.Major}.{version.Minor}.{version.Build}";
         VersionTextBlock.Text = LocalizationService.Format("AboutVersion", shortVersion);
+        NetworkExplanationTextBlock.Text = LocalizationService.Get("AboutNetworkExplanation");
     }
 
     private void CloseButton_Click(object sender, RoutedEventArgs e)

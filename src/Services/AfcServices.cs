@@ -43,6 +43,7 @@ public sealed record GalleryDeleteResult(
 internal static class AfcNative
 {
     private const string LibraryName = "libimobiledevice-1.0";
+    private const string PlistLibraryName = "libplist-2.0";
     private const uint LoadLibrarySearchDllLoadDir = 0x00000100;
     private const uint LoadLibrarySearchDefaultDirs = 0x00001000;
     private static readonly object LibrarySync = new();
@@ -100,6 +101,25 @@ internal static class AfcNative
 
     [DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
     private static extern IntPtr afc_strerror(int error);
+
+    [DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
+    private static extern int lockdownd_client_new(IntPtr device, out IntPtr client, [MarshalAs(UnmanagedType.LPUTF8Str)] string label);
+
+    [DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
+    private static extern int lockdownd_client_free(IntPtr client);
+
+    [DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
+    private static extern int lockdownd_get_value(
+        IntPtr client,
+        [MarshalAs(UnmanagedType.LPUTF8Str)] string? domain,
+        [MarshalAs(UnmanagedType.LPUTF8Str)] string key,
+        out IntPtr value);
+
+    [DllImport(PlistLibraryName, CallingConvention = CallingConvention.Cdecl)]
+    private static extern IntPtr plist_get_string_ptr(IntPtr node, IntPtr length);
+
+    [DllImport(PlistLibraryName, CallingConvention = CallingConvention.Cdecl)]
+    private static extern void plist_free(IntPtr node);
 
     /// <summary>
     /// The resolver must be registered before the first P/Invoke into LibraryName, otherwise the
@@ -217,8 +237,69 @@ internal static class AfcNative
         return new AfcSession(device, client);
     }
 
+    /// <summary>
+    /// Reads the product type (e.g. iPhone14,2) and the name the user gave the device through
+    /// lockdown, which answers both without a pairing session. A value that can't be read, or a
+    /// device that can't be opened, leaves it empty.
+    /// </summary>
+    internal static AppleDeviceInfo GetDeviceInfo(string udid)
+    {
+        EnsureAvailable();
+        var deviceResult = idevice_new(out var device, udid);
+        if (deviceResult != 0 || device == IntPtr.Zero)
+            return new AppleDeviceInfo(udid, string.Empty, string.Empty);
+
+        try
+        {
+            var clientResult = lockdownd_client_new(device, out var client, "MediaBridge");
+            if (clientResult != 0 || client == IntPtr.Zero)
+                return new AppleDeviceInfo(udid, string.Empty, string.Empty);
+
+            try
+            {
+                return new AppleDeviceInfo(udid, ReadLockdownString(client, "ProductType"), ReadLockdownString(client, "DeviceName"));
+            }
+            finally
+            {
+                lockdownd_client_free(client);
+            }
+        }
+        finally
+        {
+            idevice_free(device);
+        }
+    }
+
+    /// <summary>
+    /// The value comes as a plist node; its string is borrowed from the node, copied, and the node
+    /// is then freed by libplist itself, so no memory crosses between C runtimes.
+    /// </summary>
+    private static string ReadLockdownString(IntPtr client, string key)
+    {
+        var result = lockdownd_get_value(client, null, key, out var value);
+        if (result != 0 || value == IntPtr.Zero)
+            return string.Empty;
+
+        try
+        {
+            // A node that is not a string gives a null pointer.
+            return Marshal.PtrToStringUTF8(plist_get_string_ptr(value, IntPtr.Zero)) ?? string.Empty;
+        }
+        finally
+        {
+            plist_free(value);
+        }
+    }
+
     private static IntPtr ResolveNativeLibrary(string libraryName, Assembly assembly, DllImportSearchPath? searchPath)
     {
+        // libplist ships beside the main library, which loads it as a dependency; the main library
+        // is loaded first so the same copy is used.
+        if (libraryName.Equals(PlistLibraryName, StringComparison.OrdinalIgnoreCase))
+        {
+            LoadNativeLibrary();
+            return NativeLibrary.Load(Path.Combine(ComponentFolderPath, PlistLibraryName + ".dll"));
+        }
         // Returning IntPtr.Zero hands other library names, such as kernel32, back to the runtime's
         // default probing.
         if (!libraryName.Equals(LibraryName, StringComparison.OrdinalIgnoreCase))
