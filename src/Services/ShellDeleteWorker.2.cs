@@ -149,4 +149,117 @@ internal static partial class ShellDeleteWorker
         trace.Add("probed-folders=" + string.Join(',', probedFolders));
         throw new FileNotFoundException(LocalizationService.Format("ShellFileNotFound", request.Name));
     }
+
+    /// <summary>
+    /// Finds the one shell item of a Photos catalog asset in the month folders around its capture
+    /// dates, by the names the shell may show for it first and by its size and modified time where
+    /// the names leave several candidates or none. It never guesses: an ambiguous identity or more
+    /// than one candidate throws, and so does finding nothing.
+    /// </summary>
+    private static IReadOnlyList<ShellTarget> ResolveCatalogTargets(ShellLookupContext lookup, ShellDeleteWorkerItemRequest request, ICollection<string> trace)
+    {
+        var identity = request.SourceIdentity!;
+        if (identity.IsAmbiguous)
+        {
+            trace.Add("catalog-identity=ambiguous");
+            throw new InvalidOperationException(LocalizationService.Format("ShellFileAmbiguous", request.Name));
+        }
+
+        // Every capture date brings its month, the month before and the month after, as in
+        // ResolveTargets; a folder reached from two dates is searched once.
+        var candidateFolders = identity.CaptureDates
+            .Select(date => new DateTime(date.Year, date.Month, 1))
+            .SelectMany(anchor => new[] { anchor, anchor.AddMonths(-1), anchor.AddMonths(1) })
+            .Select(month => month.ToString("yyyyMM", CultureInfo.InvariantCulture))
+            .Distinct()
+            .SelectMany(lookup.GetMonth)
+            .Distinct()
+            .ToArray();
+        bool matchesIdentity(ShellTarget target) =>
+            TryGetFileSize(target.Item, out var size) && size == identity.OriginalFileSize &&
+            TryGetModifiedUtc(target.Item, out var modified) && identity.CaptureDates.Any(date => DatesMatch(modified, date));
+
+        // Names are tried in GetInterchangeNames' order, so the file's own name wins over the name
+        // the shell shows for a converted file, and both over an edited render.
+        foreach (var name in GetInterchangeNames(identity.SourceFileName))
+        {
+            var candidates = candidateFolders
+                .Select(folder => lookup.Find(folder.Folder, name) is { } item ? new ShellTarget(item, name, folder.Name, folder.Folder) : null)
+                .OfType<ShellTarget>()
+                .ToArray();
+            if (candidates.Length == 0)
+            {
+                continue;
+            }
+
+            var target = candidates[0];
+            if (candidates.Length > 1)
+            {
+                // Several files of that name: only the one with the catalog's size and a capture
+                // date as its modified time is taken.
+                var identified = candidates.Where(matchesIdentity).ToArray();
+                if (identified.Length != 1)
+                {
+                    trace.Add($"catalog-candidates={candidates.Length}");
+                    throw new InvalidOperationException(LocalizationService.Format("ShellFileAmbiguous", request.Name));
+                }
+
+                target = identified[0];
+            }
+
+            trace.Add("catalog-name=" + name);
+            trace.Add(candidates.Length > 1 ? "resolved-by=catalog-identity" : "resolved-by=catalog-name");
+            return AddRelatedTargets(lookup, target, target.Name, trace);
+        }
+
+        // No name matched: the catalog's size and capture dates alone, which DeleteBatch treats
+        // like any other size-and-date match.
+        var matches = candidateFolders
+            .SelectMany(lookup.GetIdentityIndex)
+            .Where(entry => entry.Size == identity.OriginalFileSize && identity.CaptureDates.Any(date => DatesMatch(entry.ModifiedUtc, date)))
+            .ToArray();
+        if (matches.Length > 1)
+        {
+            trace.Add($"catalog-candidates={matches.Length}");
+            throw new InvalidOperationException(LocalizationService.Format("ShellFileAmbiguous", request.Name));
+        }
+
+        if (matches.Length == 1)
+        {
+            trace.Add("content-match=" + matches[0].Name);
+            trace.Add("resolved-by=size-date");
+            return AddRelatedTargets(lookup, new ShellTarget(matches[0].Item, matches[0].Name, matches[0].Folder.Name, matches[0].Folder.Folder), matches[0].Name, trace);
+        }
+
+        trace.Add("probed-folders=" + string.Join(',', candidateFolders.Select(folder => folder.Name)));
+        throw new FileNotFoundException(LocalizationService.Format("ShellFileNotFound", request.Name));
+    }
+
+    /// <summary>
+    /// The last try in a month when no name matched: the one file of the folders whose size is the
+    /// request's and whose modified time matches the request's date. Null when none matches; several
+    /// matches throw instead of guessing.
+    /// </summary>
+    private static IReadOnlyList<ShellTarget>? FindTargetsByContentIdentity(ShellLookupContext lookup, IReadOnlyList<ShellFolder> candidateFolders, ShellDeleteWorkerItemRequest request, ICollection<string> trace)
+    {
+        var matches = candidateFolders
+            .SelectMany(lookup.GetIdentityIndex)
+            .Where(entry => entry.Size == request.SizeInBytes && DatesMatch(entry.ModifiedUtc, request.Date))
+            .ToArray();
+        if (matches.Length == 0)
+        {
+            return null;
+        }
+
+        if (matches.Length > 1)
+        {
+            trace.Add($"content-candidates={matches.Length}");
+            throw new InvalidOperationException(LocalizationService.Format("ShellFileAmbiguous", request.Name));
+        }
+
+        // DeleteBatch refuses an item with exactly this entry unless complex targets are allowed.
+        trace.Add("content-match=" + matches[0].Name);
+        trace.Add("resolved-by=size-date");
+        return [new ShellTarget(matches[0].Item, matches[0].Name, matches[0].Folder.Name, matches[0].Folder.Folder)];
+    }
 }

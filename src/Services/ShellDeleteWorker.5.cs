@@ -58,6 +58,30 @@ internal static partial class ShellDeleteWorker
         return GetItemName(item);
     }
 
+    /// <summary>
+    /// Reads the shell item's System.Size. False when the property is missing, empty or not a
+    /// number, so an unreadable size never counts as a match.
+    /// </summary>
+    static bool TryGetFileSize(object item, out ulong size)
+    {
+        try
+        {
+            object? value = ((dynamic)item).ExtendedProperty("System.Size");
+            if (value is not null)
+            {
+                size = Convert.ToUInt64(value, System.Globalization.CultureInfo.InvariantCulture);
+                return true;
+            }
+        }
+        catch (Exception exception) when (
+            exception is COMException or FormatException or InvalidCastException or OverflowException)
+        {
+        }
+
+        size = 0;
+        return false;
+    }
+
     static bool GetIsFolder(dynamic item)
     {
         try
