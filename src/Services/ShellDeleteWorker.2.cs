@@ -178,6 +178,20 @@ internal static partial class ShellDeleteWorker
         bool matchesIdentity(ShellTarget target) =>
             TryGetFileSize(target.Item, out var size) && size == identity.OriginalFileSize &&
             TryGetModifiedUtc(target.Item, out var modified) && identity.CaptureDates.Any(date => DatesMatch(modified, date));
+        // The found file brings its edit family and, as in ResolveTargets, the asset's other files
+        // (a Live Photo's video) from its own folder.
+        IReadOnlyList<ShellTarget> withRelated(ShellTarget target)
+        {
+            var targets = AddRelatedTargets(lookup, target, target.Name, trace).ToList();
+            var folder = candidateFolders.Where(candidate => candidate.Folder == target.Folder).ToArray();
+            foreach (var relatedName in request.RelatedNames)
+            {
+                if (FindInFolders(lookup, folder, relatedName) is { } related &&
+                    !targets.Any(existing => existing.Name.Equals(related.Name, StringComparison.OrdinalIgnoreCase)))
+                    targets.Add(related);
+            }
+            return targets;
+        }
 
         // Names are tried in GetInterchangeNames' order, so the file's own name wins over the name
         // the shell shows for a converted file, and both over an edited render.
@@ -209,7 +223,7 @@ internal static partial class ShellDeleteWorker
 
             trace.Add("catalog-name=" + name);
             trace.Add(candidates.Length > 1 ? "resolved-by=catalog-identity" : "resolved-by=catalog-name");
-            return AddRelatedTargets(lookup, target, target.Name, trace);
+            return withRelated(target);
         }
 
         // No name matched: the catalog's size and capture dates alone, which DeleteBatch treats
@@ -228,7 +242,7 @@ internal static partial class ShellDeleteWorker
         {
             trace.Add("content-match=" + matches[0].Name);
             trace.Add("resolved-by=size-date");
-            return AddRelatedTargets(lookup, new ShellTarget(matches[0].Item, matches[0].Name, matches[0].Folder.Name, matches[0].Folder.Folder), matches[0].Name, trace);
+            return withRelated(new ShellTarget(matches[0].Item, matches[0].Name, matches[0].Folder.Name, matches[0].Folder.Folder));
         }
 
         trace.Add("probed-folders=" + string.Join(',', candidateFolders.Select(folder => folder.Name)));
