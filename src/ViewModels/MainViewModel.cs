@@ -203,7 +203,10 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
 
             _videoThumbnails = new VideoThumbnailClient(udid);
             OnPropertyChanged(null);
-            await Task.WhenAll(ScanAsync(), CheckAppleSupportAsync(), CheckNetworkAsync(interactive: false));
+            // Not awaited, so polling goes on and sees the device leave while these run or ask.
+            _ = ScanAsync();
+            _ = CheckAppleSupportAsync();
+            _ = CheckNetworkAsync(interactive: false);
         }
         finally
         {
