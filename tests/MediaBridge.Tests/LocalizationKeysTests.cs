@@ -35,17 +35,34 @@ public class LocalizationKeysTests
         Assert.Empty(missing);
     }
 
-    [Fact]
-    public void EnglishAndRussianHoldTheSameKeysAndPlaceholders()
+    /// <summary>
+    /// Error, diagnostic and journal texts may fall back to English in the ten other languages;
+    /// Russian, the last fallback, holds every key.
+    /// </summary>
+    private static readonly string[] EnglishFallbackPrefixes =
+        ["Afc", "Shell", "Journal", "Msi", "UsbDeviceListFailed", "IPhoneUsbOpenFailed", "UnknownError"];
+
+    [Theory]
+    [InlineData("ru")]
+    [InlineData("th")]
+    [InlineData("id")]
+    [InlineData("de")]
+    [InlineData("fr")]
+    [InlineData("es")]
+    [InlineData("zh")]
+    [InlineData("ja")]
+    [InlineData("hy")]
+    [InlineData("ka")]
+    [InlineData("az")]
+    public void TranslationHoldsEnglishKeysWithTheirPlaceholders(string language)
     {
         var english = LoadStrings("en");
-        var russian = LoadStrings("ru");
+        var translation = LoadStrings(language);
 
-        Assert.Equal(english.Keys.Order(), russian.Keys.Order());
-        var mismatched = english.Keys
-            .Where(key => Placeholders(english[key]) != Placeholders(russian[key]))
-            .ToArray();
-        Assert.Empty(mismatched);
+        Assert.Empty(english.Keys.Where(key => !translation.ContainsKey(key) &&
+            (language == "ru" || !EnglishFallbackPrefixes.Any(key.StartsWith))));
+        Assert.Empty(translation.Keys.Where(key => !english.ContainsKey(key) ||
+            Placeholders(english[key]) != Placeholders(translation[key])));
     }
 
     private static string Placeholders(string text) =>
