@@ -138,9 +138,9 @@ namespace MediaBridge.Models
         {
             var language = Localization.LocalizationService.CurrentLanguageCode;
             string noun;
-            // English needs only singular and plural; every other language uses one-, few- and
-            // many-forms.
-            if (language == "en")
+            // Only Russian uses one-, few- and many-forms by the last digits; the other languages
+            // need a singular and a plural at most.
+            if (language != Localization.LocalizationService.RussianLanguageCode)
             {
                 noun = Localization.LocalizationService.Get(count == 1 ? "FileCountOne" : "FileCountMany");
             }
