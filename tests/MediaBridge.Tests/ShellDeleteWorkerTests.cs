@@ -75,21 +75,23 @@ public sealed class ShellDeleteWorkerTests
     [InlineData(true, ".JPG")]
     public void ResolveTargets_TakesTheWholeEditFamily(bool catalog, string shownExtension)
     {
-        // The catalog path also finds a HEIC asset that the shell shows converted to JPG.
+        // The catalog path also finds a HEIC asset that the shell shows converted to JPG; both
+        // bring the asset's other files, such as a Live Photo's video.
         var lookup = Lookup(["202403__"], _ =>
         [
             new FakeItem("IMG_0002" + shownExtension, 10, March),
             new FakeItem("IMG_E0002" + shownExtension, 30, March.AddDays(2)),
             new FakeItem("IMG_0002.AAE", 1, March),
             new FakeItem("IMG_O0002.AAE", 1, March),
+            new FakeItem("IMG_0002.MOV", 20, March),
             new FakeItem("IMG_0003" + shownExtension, 10, March)
         ]);
-        var request = Request("IMG_0002.HEIC", 10, catalog ? Identity("IMG_0002.HEIC", 10, March) : null);
+        var request = Request("IMG_0002.HEIC", 10, catalog ? Identity("IMG_0002.HEIC", 10, March) : null) with { RelatedNames = ["IMG_0002.MOV"] };
 
         var targets = ShellDeleteWorker.ResolveTargets(lookup, request, []);
 
         Assert.Equal(
-            new[] { "IMG_0002.AAE", "IMG_0002" + shownExtension, "IMG_E0002" + shownExtension, "IMG_O0002.AAE" },
+            new[] { "IMG_0002.AAE", "IMG_0002" + shownExtension, "IMG_0002.MOV", "IMG_E0002" + shownExtension, "IMG_O0002.AAE" },
             targets.Select(target => target.Name).Order(StringComparer.Ordinal));
     }
 
