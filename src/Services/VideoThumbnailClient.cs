@@ -193,7 +193,10 @@ internal sealed class VideoThumbnailClient : IDisposable
         }
     }
 
-    private static BitmapImage? Decode(byte[] bytes)
+    /// <summary>
+    /// A small frozen thumbnail, or null for bytes WPF cannot decode; photos read over AFC use it too.
+    /// </summary>
+    internal static BitmapImage? Decode(byte[] bytes)
     {
         try
         {

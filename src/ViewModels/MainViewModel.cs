@@ -4,7 +4,6 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Data;
-using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using MediaBridge.Localization;
 using MediaBridge.Models;
@@ -355,15 +354,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
                     using var session = AfcNative.OpenSession(device.Udid);
                     using var data = new MemoryStream();
                     session.CopyFileTo(item.DevicePath, data, null, CancellationToken.None);
-                    data.Position = 0;
-                    var image = new BitmapImage();
-                    image.BeginInit();
-                    image.CacheOption = BitmapCacheOption.OnLoad;
-                    image.DecodePixelWidth = 160;
-                    image.StreamSource = data;
-                    image.EndInit();
-                    image.Freeze();
-                    return image;
+                    return VideoThumbnailClient.Decode(data.ToArray());
                 }
                 finally
                 {
