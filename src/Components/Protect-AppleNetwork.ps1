@@ -1,7 +1,8 @@
 # Finds Apple's USB Ethernet (ncm) adapter of a connected iPhone or iPad and checks, enables or
 # disables it; no other adapter is touched. Takes no path or command from its caller.
-# Check prints APPLE_ETHERNET=<signature> and exits 0 when the adapter is present but disabled or
-# not up, 10 when it is up, 21 when there is none. Enable and Disable exit 0 on success.
+# Check prints APPLE_ETHERNET=<signature> and exits 0 when the adapter is present but disabled, 10
+# when it is turned on (up, or enabled with no link yet), 21 when there is none. Enable and Disable
+# exit 0 on success.
 param(
     [Parameter(Mandatory)][ValidateSet('Check', 'Enable', 'Disable')][string]$Mode
 )
@@ -22,7 +23,7 @@ if ($Mode -eq 'Check') {
     # The interface GUIDs name the adapters, so another device's adapter gives another signature.
     $signature = @($adapters | ForEach-Object { [string]$_.InterfaceGuid } | Sort-Object) -join ','
     Write-Output "APPLE_ETHERNET=$signature"
-    if (@($adapters | Where-Object { $_.Status -eq 'Up' }).Count -gt 0) { exit 10 }
+    if (@($adapters | Where-Object { $_.Status -ne 'Disabled' }).Count -gt 0) { exit 10 }
     exit 0
 }
 

@@ -35,6 +35,7 @@ internal static class GalleryExportService
         List<GalleryMediaItem> skipped = [];
         ulong processedBytes = 0;
         var wasCanceled = false;
+        HashSet<string> taken = new(StringComparer.OrdinalIgnoreCase);
 
         for (var index = 0; index < files.Count; index++)
         {
@@ -47,7 +48,8 @@ internal static class GalleryExportService
             }
 
             progress?.Report(new GalleryDeleteProgress(index, files.Count, processedBytes, totalBytes, file.Name));
-            var (path, isPresent) = GetDestination(destinationDirectory, file);
+            var (path, isPresent) = GetDestination(destinationDirectory, file, taken);
+            taken.Add(path);
             if (isPresent)
             {
                 exported.Add(new GalleryExportedItem(file, path, file.SizeInBytes, WasAlreadyPresent: true));
@@ -95,9 +97,10 @@ internal static class GalleryExportService
     /// A same-named file of the same size counts as this file already exported; one of another
     /// size moves the copy to the next free name, e.g. IMG_0001.JPG, then IMG_0001_2.JPG, then
     /// _3. Those numbered names are checked for the same size too, so a second export of a clashing
-    /// file finds its earlier copy.
+    /// file finds its earlier copy. A path this run already wrote or matched is never a match: iOS
+    /// reuses names across DCIM folders, so that file belongs to another device file.
     /// </summary>
-    private static (string Path, bool IsPresent) GetDestination(string destinationDirectory, GalleryMediaItem file)
+    private static (string Path, bool IsPresent) GetDestination(string destinationDirectory, GalleryMediaItem file, IReadOnlySet<string> taken)
     {
         var baseName = Path.GetFileNameWithoutExtension(file.Name);
         var extension = Path.GetExtension(file.Name);
@@ -105,7 +108,7 @@ internal static class GalleryExportService
         var suffix = 2;
         while (File.Exists(path))
         {
-            if (new FileInfo(path).Length == (long)file.SizeInBytes)
+            if (!taken.Contains(path) && new FileInfo(path).Length == (long)file.SizeInBytes)
                 return (path, true);
             path = Path.Combine(destinationDirectory, $"{baseName}_{suffix}{extension}");
             suffix++;

@@ -179,12 +179,14 @@ internal static partial class ShellDeleteWorker
             TryGetFileSize(target.Item, out var size) && size == identity.OriginalFileSize &&
             TryGetModifiedUtc(target.Item, out var modified) && identity.CaptureDates.Any(date => DatesMatch(modified, date));
         // The found file brings its edit family and, as in ResolveTargets, the asset's other files
-        // (a Live Photo's video) from its own folder.
+        // (a Live Photo's video) from its own folder. The item's own file comes too: an edited
+        // asset's is its render, which the catalog's original name does not find when the two
+        // extensions differ (a PNG original with a JPG render).
         IReadOnlyList<ShellTarget> withRelated(ShellTarget target)
         {
             var targets = AddRelatedTargets(lookup, target, target.Name, trace).ToList();
             var folder = candidateFolders.Where(candidate => candidate.Folder == target.Folder).ToArray();
-            foreach (var relatedName in request.RelatedNames)
+            foreach (var relatedName in request.RelatedNames.Prepend(request.Name))
             {
                 if (FindInFolders(lookup, folder, relatedName) is { } related &&
                     !targets.Any(existing => existing.Name.Equals(related.Name, StringComparison.OrdinalIgnoreCase)))
@@ -272,8 +274,12 @@ internal static partial class ShellDeleteWorker
         }
 
         // DeleteBatch refuses an item with exactly this entry unless complex targets are allowed.
+        // As on the name path, the request's related files come from the matched file's folder.
         trace.Add("content-match=" + matches[0].Name);
         trace.Add("resolved-by=size-date");
-        return [new ShellTarget(matches[0].Item, matches[0].Name, matches[0].Folder.Name, matches[0].Folder.Folder)];
+        var folder = new[] { matches[0].Folder };
+        return [new ShellTarget(matches[0].Item, matches[0].Name, matches[0].Folder.Name, matches[0].Folder.Folder),
+            .. request.RelatedNames.Select(name => FindInFolders(lookup, folder, name)).OfType<ShellTarget>()
+                .Where(related => !related.Name.Equals(matches[0].Name, StringComparison.OrdinalIgnoreCase))];
     }
 }

@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading.Channels;
 using System.Windows.Media.Imaging;
@@ -205,6 +206,7 @@ internal sealed class VideoThumbnailClient : IDisposable
             // OnLoad reads the whole stream now, and the frozen image can be shared across threads.
             image.CacheOption = BitmapCacheOption.OnLoad;
             image.DecodePixelWidth = 160;
+            image.Rotation = ReadRotation(bytes);
             image.StreamSource = new MemoryStream(bytes);
             image.EndInit();
             image.Freeze();
@@ -213,6 +215,30 @@ internal sealed class VideoThumbnailClient : IDisposable
         catch (Exception exception) when (exception is NotSupportedException or FileFormatException)
         {
             return null;
+        }
+    }
+
+    /// <summary>
+    /// The turn that the frame's EXIF orientation asks for, which BitmapImage does not apply: an
+    /// iPhone keeps a portrait photo as landscape pixels marked 6 or 8, or 3 upside down. A frame
+    /// without that mark, or whose metadata cannot be read, is not turned.
+    /// </summary>
+    private static Rotation ReadRotation(byte[] bytes)
+    {
+        try
+        {
+            var metadata = BitmapFrame.Create(new MemoryStream(bytes), BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Metadata as BitmapMetadata;
+            return metadata?.GetQuery("System.Photo.Orientation") switch
+            {
+                (ushort)6 => Rotation.Rotate90,
+                (ushort)3 => Rotation.Rotate180,
+                (ushort)8 => Rotation.Rotate270,
+                _ => Rotation.Rotate0,
+            };
+        }
+        catch (Exception exception) when (exception is NotSupportedException or FileFormatException or COMException)
+        {
+            return Rotation.Rotate0;
         }
     }
 

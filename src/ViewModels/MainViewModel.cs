@@ -219,6 +219,8 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
         _videoThumbnails?.Dispose();
         _videoThumbnails = null;
         _device = null;
+        // The device's adapter is gone with it, so a refusal of the network offer ends here.
+        _networkPolicy.Observe(new(true, false, false, string.Empty));
         SetItems([]);
         OnPropertyChanged(null);
     }

@@ -71,27 +71,29 @@ public sealed class ShellDeleteWorkerTests
     }
 
     [Theory]
-    [InlineData(false, ".HEIC")]
-    [InlineData(true, ".JPG")]
-    public void ResolveTargets_TakesTheWholeEditFamily(bool catalog, string shownExtension)
+    [InlineData(null, ".HEIC", ".HEIC", "IMG_0002.HEIC")]
+    [InlineData("IMG_0002.HEIC", ".JPG", ".JPG", "IMG_0002.HEIC")]
+    [InlineData("IMG_0002.PNG", ".PNG", ".JPG", "IMG_E0002.JPG")]
+    public void ResolveTargets_TakesTheWholeEditFamily(string? catalogName, string shownExtension, string renderExtension, string requestName)
     {
-        // The catalog path also finds a HEIC asset that the shell shows converted to JPG; both
-        // bring the asset's other files, such as a Live Photo's video.
+        // The catalog path also finds a HEIC asset that the shell shows converted to JPG, and an
+        // edited PNG asset named by its JPG render; all bring the asset's other files, such as a
+        // Live Photo's video.
         var lookup = Lookup(["202403__"], _ =>
         [
             new FakeItem("IMG_0002" + shownExtension, 10, March),
-            new FakeItem("IMG_E0002" + shownExtension, 30, March.AddDays(2)),
+            new FakeItem("IMG_E0002" + renderExtension, 30, March.AddDays(2)),
             new FakeItem("IMG_0002.AAE", 1, March),
             new FakeItem("IMG_O0002.AAE", 1, March),
             new FakeItem("IMG_0002.MOV", 20, March),
             new FakeItem("IMG_0003" + shownExtension, 10, March)
         ]);
-        var request = Request("IMG_0002.HEIC", 10, catalog ? Identity("IMG_0002.HEIC", 10, March) : null) with { RelatedNames = ["IMG_0002.MOV"] };
+        var request = Request(requestName, 10, catalogName is null ? null : Identity(catalogName, 10, March)) with { RelatedNames = ["IMG_0002.MOV"] };
 
         var targets = ShellDeleteWorker.ResolveTargets(lookup, request, []);
 
         Assert.Equal(
-            new[] { "IMG_0002.AAE", "IMG_0002" + shownExtension, "IMG_0002.MOV", "IMG_E0002" + shownExtension, "IMG_O0002.AAE" },
+            new[] { "IMG_0002.AAE", "IMG_0002" + shownExtension, "IMG_0002.MOV", "IMG_E0002" + renderExtension, "IMG_O0002.AAE" }.Order(StringComparer.Ordinal),
             targets.Select(target => target.Name).Order(StringComparer.Ordinal));
     }
 
@@ -116,13 +118,14 @@ public sealed class ShellDeleteWorkerTests
         [
             new FakeItem("IMG_9997.JPG", 400, March),
             new FakeItem("IMG_9998.JPG", 500, March.AddHours(1)),
-            new FakeItem("IMG_9999.JPG", 500, March)
+            new FakeItem("IMG_9999.JPG", 500, March),
+            new FakeItem("IMG_0004.MOV", 20, March)
         ]);
         List<string> trace = [];
 
-        var target = Assert.Single(ShellDeleteWorker.ResolveTargets(lookup, Request("IMG_0004.JPG", 500), trace));
+        var targets = ShellDeleteWorker.ResolveTargets(lookup, Request("IMG_0004.JPG", 500) with { RelatedNames = ["IMG_0004.MOV"] }, trace);
 
-        Assert.Equal("IMG_9999.JPG", target.Name);
+        Assert.Equal(["IMG_9999.JPG", "IMG_0004.MOV"], targets.Select(target => target.Name));
         Assert.Contains("resolved-by=size-date", trace);
     }
 
