@@ -219,9 +219,10 @@ internal static partial class ShellDeleteWorker
                     {
                         var targets = targetGroup.Select(static target => target.Target).ToArray();
                         // An item with several targets is judged by the first target that has a
-                        // result entry.
+                        // result entry; a success HRESULT from its post-delete callback counts as
+                        // deleted.
                         var operationResult = targetGroup.Select(static target => target.Status).FirstOrDefault(static status => status is not null);
-                        if (operationResult is null)
+                        if (operationResult is null || operationResult.PostDeleteCalled && operationResult.PostDeleteHResult >= 0)
                         {
                             responses[targetGroup.Key] = new ShellDeleteWorkerItemResponse(
                                 targetGroup.Key,
