@@ -20,10 +20,9 @@ internal static partial class ShellDeleteWorker
                 return null;
             }
 
-            dynamic candidate = parsed;
             // ParseName can resolve to a folder or a differently named item, so the kind and the
             // exact name are checked again before the match is accepted.
-            return !GetIsFolder(candidate) && GetFileName(candidate).Equals(expectedName, StringComparison.OrdinalIgnoreCase)
+            return !GetIsFolder(parsed) && GetFileName(parsed).Equals(expectedName, StringComparison.OrdinalIgnoreCase)
                 ? parsed
                 : null;
         }
@@ -40,8 +39,7 @@ internal static partial class ShellDeleteWorker
                 return null;
             }
 
-            dynamic resolved = item;
-            return !GetIsFolder(resolved) && GetFileName(resolved).Equals(expectedName, StringComparison.OrdinalIgnoreCase)
+            return !GetIsFolder(item) && GetFileName(item).Equals(expectedName, StringComparison.OrdinalIgnoreCase)
                 ? item
                 : null;
         }

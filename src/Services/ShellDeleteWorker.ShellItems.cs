@@ -44,10 +44,10 @@ internal static partial class ShellDeleteWorker
         {
             // System.FileName carries the extension, which the display name can hide; an empty or
             // blank value falls back to the display name.
-            object? fileName = Convert.ToString(item.ExtendedProperty("System.FileName"));
-            if (!string.IsNullOrWhiteSpace((string?)fileName))
+            string? fileName = Convert.ToString(item.ExtendedProperty("System.FileName"));
+            if (!string.IsNullOrWhiteSpace(fileName))
             {
-                return Convert.ToString(fileName)!;
+                return fileName;
             }
         }
         catch (COMException)
@@ -108,7 +108,7 @@ internal static partial class ShellDeleteWorker
         {
             // The parent reads stdout and picks out lines with the MBDELETE: prefix; flushing
             // right away keeps progress from sitting in the buffer.
-            Console.Out.WriteLine("MBDELETE:" + JsonSerializer.Serialize(new ShellDeleteWorkerProgress(stage, itemId)));
+            Console.Out.WriteLine(ShellDeleteWorkerTransport.ProgressPrefix + JsonSerializer.Serialize(new ShellDeleteWorkerProgress(stage, itemId)));
             Console.Out.Flush();
         }
         catch (IOException)

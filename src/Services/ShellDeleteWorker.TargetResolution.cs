@@ -76,7 +76,7 @@ internal static partial class ShellDeleteWorker
         return new ShellDeleteWorkerItemResponse(item.Id, false, message, stage, failureKind, string.Join("; ", trace));
     }
 
-    internal static IReadOnlyList<ShellDeleteWorker.ShellTarget> ResolveTargets(ShellDeleteWorker.ShellLookupContext lookup, ShellDeleteWorkerItemRequest request, ICollection<string> trace)
+    internal static IReadOnlyList<ShellTarget> ResolveTargets(ShellLookupContext lookup, ShellDeleteWorkerItemRequest request, ICollection<string> trace)
     {
         if (request.SourceIdentity != null)
         {
@@ -100,14 +100,14 @@ internal static partial class ShellDeleteWorker
 
             // An edited render of the primary name is tried before the primary itself in each
             // month.
-            var preferredRelatedName = GetPreferredRenderedName(request.Name);
-            if (preferredRelatedName is not null)
+            var preferredRenderedName = GetPreferredRenderedName(request.Name);
+            if (preferredRenderedName is not null)
             {
-                var preferredRenderedTarget = FindInFolders(lookup, candidateFolders, preferredRelatedName);
+                var preferredRenderedTarget = FindInFolders(lookup, candidateFolders, preferredRenderedName);
                 if (preferredRenderedTarget is not null)
                 {
                     trace.Add("primary-missing=" + request.Name);
-                    trace.Add("related-found=" + preferredRelatedName);
+                    trace.Add("related-found=" + preferredRenderedName);
                     trace.Add("resolved-by=edited-png-fast-path");
                     // Drops the first four characters of the base name and prefixes "IMG_O". Only
                     // when that edit file is present are the related targets added; otherwise just

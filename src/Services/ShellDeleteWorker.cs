@@ -84,12 +84,12 @@ internal static partial class ShellDeleteWorker
             trace.Add("shell-application=created");
             ReportProgress("create-shell");
             stage = "find-storage";
-            var storageStopwatch = Stopwatch.StartNew();
+            var stageStopwatch = Stopwatch.StartNew();
             // Storage folders are read once up front and shared by every item lookup in this
             // batch.
             var foldersBeforeResolution = ReadStorageFoldersWithRetry(FindInternalStorage(shell, request, trace));
             trace.Add($"month-folders={foldersBeforeResolution.Count}");
-            trace.Add($"storage-ms={storageStopwatch.Elapsed.TotalMilliseconds:F0}");
+            trace.Add($"storage-ms={stageStopwatch.Elapsed.TotalMilliseconds:F0}");
             var shellLookupContext = new ShellLookupContext(foldersBeforeResolution);
 
             // Item ids are compared case-insensitively here and in every grouping below, so ids
@@ -97,7 +97,7 @@ internal static partial class ShellDeleteWorker
             var responses = new Dictionary<string, ShellDeleteWorkerItemResponse>(StringComparer.OrdinalIgnoreCase);
             var resolved = new List<ResolvedTarget>();
             stage = "resolve-target";
-            storageStopwatch.Restart();
+            stageStopwatch.Restart();
             foreach (var item in request.Items)
             {
                 ReportProgress(stage, item.Id);
@@ -138,7 +138,7 @@ internal static partial class ShellDeleteWorker
                 }
             }
 
-            trace.Add($"resolve-ms={storageStopwatch.Elapsed.TotalMilliseconds:F0}");
+            trace.Add($"resolve-ms={stageStopwatch.Elapsed.TotalMilliseconds:F0}");
             // An id is ambiguous when its resolved targets have more than one distinct kind. For
             // example, one File target and one Folder target for the same id makes it ambiguous,
             // while two File targets do not.
@@ -181,11 +181,11 @@ internal static partial class ShellDeleteWorker
                 }
                 catch (Exception exception)
                 {
-                    foreach (var target in resolved.Select(static target => target.Item).DistinctBy(static item => item.Id))
+                    foreach (var item in resolved.Select(static target => target.Item).DistinctBy(static item => item.Id))
                     {
                         // One failed delete call marks every item in the batch as failed, with the
                         // last 8 batch trace entries attached.
-                        responses[target.Id] = CreateFailure(target, stage, exception, trace.TakeLast(8));
+                        responses[item.Id] = CreateFailure(item, stage, exception, trace.TakeLast(8));
                     }
                 }
 
@@ -292,28 +292,28 @@ internal static partial class ShellDeleteWorker
             ?? throw new InvalidOperationException(LocalizationService.Get("ShellThisPcUnavailable"));
         // Devices are found by "iPhone" or "iPad" in the folder's display name under This PC. A
         // renamed device that contains neither word is not found.
-        var iphones = FindChildren(pc, static (name, isFolder) =>
+        var devices = FindChildren(pc, static (name, isFolder) =>
             isFolder && (name.Contains("iPhone", StringComparison.OrdinalIgnoreCase) ||
                 name.Contains("iPad", StringComparison.OrdinalIgnoreCase)));
-        trace.Add($"apple-devices={iphones.Count}");
-        if (iphones.Count == 0)
+        trace.Add($"apple-devices={devices.Count}");
+        if (devices.Count == 0)
         {
             throw new InvalidOperationException(LocalizationService.Get("ShellDeviceNotFound"));
         }
 
         // With several matching devices, the request decides which one is used, and the choice is
         // written to the trace.
-        var iphone = SelectDevice(iphones, request, trace);
-        dynamic dynamicIphone = iphone;
-        trace.Add($"device={GetItemName(dynamicIphone)}");
-        object iphoneFolder = dynamicIphone.GetFolder
+        var device = SelectDevice(devices, request, trace);
+        dynamic dynamicDevice = device;
+        trace.Add($"device={GetItemName(dynamicDevice)}");
+        object deviceFolder = dynamicDevice.GetFolder
             ?? throw new InvalidOperationException(LocalizationService.Get("ShellDeviceUnavailable"));
         // The storage folder is looked up by its exact shown name. It must be a single directory
         // child.
-        var storage = FindUniqueChild(iphoneFolder, "Internal Storage", requireFolder: true)
+        var storage = FindUniqueChild(deviceFolder, "Internal Storage", requireFolder: true)
             ?? throw new DirectoryNotFoundException(LocalizationService.Get("ShellStorageNotFound"));
         trace.Add("internal-storage=found");
-        return ((dynamic)storage).GetFolder
+        return storage.GetFolder
             ?? throw new DirectoryNotFoundException(LocalizationService.Get("ShellStorageNotFound"));
     }
 }

@@ -83,7 +83,7 @@ internal static class ShellDeleteWorkerTransport
         // entry per item even when the worker produced nothing usable.
         ShellDeleteWorkerBatchResponse fallback(string code, bool canceled, string error = "")
         {
-            ShellDeleteWorkerItemResponse[] critical = request.Items.Select(item => new ShellDeleteWorkerItemResponse(
+            ShellDeleteWorkerItemResponse[] failures = request.Items.Select(item => new ShellDeleteWorkerItemResponse(
                 item.Id,
                 false,
                 code == "timeout"
@@ -93,7 +93,7 @@ internal static class ShellDeleteWorkerTransport
                 code,
                 error)).ToArray();
             return new ShellDeleteWorkerBatchResponse(
-                critical,
+                failures,
                 $"transport-ms={timer.Elapsed.TotalMilliseconds:F0}; worker-code={code}",
                 canceled);
         }
@@ -124,7 +124,7 @@ internal static class ShellDeleteWorkerTransport
             string requestPath = Path.Combine(transportDirectory, "request.json");
             string responsePath = Path.Combine(transportDirectory, "response.json");
             await File.WriteAllTextAsync(requestPath, JsonSerializer.Serialize(request), cancellationToken);
-            process.StartInfo.ArgumentList.Add("--mediabridge-shell-delete-worker");
+            process.StartInfo.ArgumentList.Add(ShellDeleteWorker.CommandLineSwitch);
             process.StartInfo.ArgumentList.Add(requestPath);
             process.StartInfo.ArgumentList.Add(responsePath);
 

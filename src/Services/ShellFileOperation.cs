@@ -27,7 +27,7 @@ internal sealed record ShellFileOperationItem(
 /// The file name reported by the Shell item.
 /// </param>
 /// <param name="StartCalled">
-/// True when the Shell called OnOperationStarted.
+/// True when the Shell called StartOperations.
 /// </param>
 /// <param name="PreDeleteCalled">
 /// True when the Shell called PreDeleteItem.
@@ -39,10 +39,10 @@ internal sealed record ShellFileOperationItem(
 /// Last HRESULT captured in PostDeleteItem.
 /// </param>
 /// <param name="FinishCalled">
-/// True when the Shell called OnOperationFinished.
+/// True when the Shell called FinishOperations.
 /// </param>
 /// <param name="FinishHResult">
-/// Last HRESULT captured in OnOperationFinished.
+/// Last HRESULT captured in FinishOperations.
 /// </param>
 /// <param name="WasAborted">
 /// True when the operation was aborted.

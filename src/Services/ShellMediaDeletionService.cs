@@ -80,7 +80,7 @@ public sealed class ShellMediaDeletionService
                 item.Name));
         }
 
-        void MarkDeleted(GalleryMediaItem item, ICollection<GalleryMediaItem> destination)
+        void MarkSettled(GalleryMediaItem item, ICollection<GalleryMediaItem> destination)
         {
             // completed makes every item settle exactly once; later marks are ignored, so counts
             // and processedBytes never count an item twice.
@@ -146,7 +146,7 @@ public sealed class ShellMediaDeletionService
                 }
                 else if (!state.Exists)
                 {
-                    MarkDeleted(item, deleted);
+                    MarkSettled(item, deleted);
                 }
                 else
                 {
@@ -252,16 +252,16 @@ public sealed class ShellMediaDeletionService
                 // work that really happened is never reported as skipped.
                 if (state.IsKnown && !state.Exists)
                 {
-                    MarkDeleted(item, deleted);
+                    MarkSettled(item, deleted);
                 }
                 else if (state.IsKnown && catalog.GetState(item) == PhotosAssetState.RecentlyDeleted)
                 {
                     recentlyDeleted.Add(item);
-                    MarkDeleted(item, deleted);
+                    MarkSettled(item, deleted);
                 }
                 else if (wasCanceled)
                 {
-                    MarkDeleted(item, skipped);
+                    MarkSettled(item, skipped);
                 }
                 else if (!state.IsKnown)
                 {
@@ -330,7 +330,7 @@ public sealed class ShellMediaDeletionService
                 foreach (GalleryMediaItem item in allItems.Where(item =>
                     catalog.GetState(item) == PhotosAssetState.RecentlyDeleted))
                 {
-                    MarkDeleted(item, alreadyDeleted);
+                    MarkSettled(item, alreadyDeleted);
                 }
             }
 
@@ -401,7 +401,7 @@ public sealed class ShellMediaDeletionService
         // item is in exactly one result list.
         foreach (GalleryMediaItem item in allItems.Where(IsIncomplete))
         {
-            MarkDeleted(item, skipped);
+            MarkSettled(item, skipped);
         }
 
         timer.Stop();
