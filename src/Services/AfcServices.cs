@@ -318,7 +318,7 @@ internal static class AfcNative
             if (_libraryHandle != IntPtr.Zero)
                 return _libraryHandle;
 
-            var libraryPath = Path.Combine(ComponentFolderPath, "libimobiledevice-1.0.dll");
+            var libraryPath = Path.Combine(ComponentFolderPath, LibraryName + ".dll");
             if (!File.Exists(libraryPath))
                 throw new FileNotFoundException(Localization.LocalizationService.Get("AfcComponentMissing"), libraryPath);
 

@@ -245,12 +245,12 @@ internal static class PhotosCatalogReader
                 if (!ulong.TryParse(Text(4), NumberStyles.None, CultureInfo.InvariantCulture, out ulong fileSize) || fileSize == 0)
                     continue;
                 var dates = new List<DateTimeOffset>();
-                if (double.TryParse(Text(2), NumberStyles.Float, CultureInfo.InvariantCulture, out double adjustment)
-                    && double.IsFinite(adjustment))
+                if (double.TryParse(Text(2), NumberStyles.Float, CultureInfo.InvariantCulture, out double createdSeconds)
+                    && double.IsFinite(createdSeconds))
                 {
                     // The creation date is seconds from 2001-01-01 UTC. For example, 86400 gives
                     // 2001-01-02 00:00 UTC. Values out of range are skipped, not failed.
-                    try { dates.Add(new DateTimeOffset(2001, 1, 1, 0, 0, 0, TimeSpan.Zero).AddSeconds(adjustment)); }
+                    try { dates.Add(new DateTimeOffset(2001, 1, 1, 0, 0, 0, TimeSpan.Zero).AddSeconds(createdSeconds)); }
                     catch (ArgumentOutOfRangeException) { }
                 }
                 // The offset must be whole minutes within ±14 hours (50400 s). For example, 3600

@@ -12,7 +12,7 @@ namespace MediaBridge.Services;
 [ComVisible(true)]
 [Guid("9deacb80-11e8-40e3-a9f3-f557986a7845")]
 [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-public interface IWpdBulkReadCallback
+public interface IPortableDevicePropertiesBulkCallback
 {
     /// <summary>
     /// PreserveSig returns the int as an HRESULT instead of turning failures into exceptions.

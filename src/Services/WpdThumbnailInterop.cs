@@ -63,8 +63,8 @@ internal static class WpdThumbnailInterop
             type != 18 || length == 0 || length > raw.Length) return false;
         // The buffer holds UTF-16 text, matching the Unicode entry point, and the trailing NUL
         // terminators are trimmed before the ID is used for lookup.
-        string parent = Encoding.Unicode.GetString(raw, 0, (int)length).TrimEnd('\0');
-        if (CM_Locate_DevNodeW(out uint node, parent, 0) != 0) return false;
+        string instanceId = Encoding.Unicode.GetString(raw, 0, (int)length).TrimEnd('\0');
+        if (CM_Locate_DevNodeW(out uint node, instanceId, 0) != 0) return false;
         // The depth cap bounds the walk even if the parent chain does not end at a root within a
         // few steps.
         for (int depth = 0; depth < 8; depth++)
@@ -136,7 +136,7 @@ internal static class WpdThumbnailInterop
     [ComImport, Guid("482b05c0-4056-44ed-9e0f-5e23b009da93"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     internal interface IPropertiesBulk
     {
-        void QueueGetValuesByObjectList(IPropVariants ids, IKeys keys, IWpdBulkReadCallback callback, out Guid context);
+        void QueueGetValuesByObjectList(IPropVariants ids, IKeys keys, IPortableDevicePropertiesBulkCallback callback, out Guid context);
         void UnusedQueueByFormat();
         void UnusedQueueWrite();
         void Start(in Guid context);

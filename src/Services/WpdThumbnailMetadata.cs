@@ -70,7 +70,7 @@ internal static class WpdBulkThumbnailMetadata
         }
     }
 
-    private sealed class Callback : IWpdBulkReadCallback
+    private sealed class Callback : IPortableDevicePropertiesBulkCallback
     {
         internal ManualResetEvent Ended { get; } = new(false);
         internal Dictionary<string, WpdThumbnailMetadata> Results { get; } = new(StringComparer.Ordinal);

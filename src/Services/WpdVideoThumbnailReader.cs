@@ -170,9 +170,8 @@ internal sealed class WpdVideoThumbnailReader : IDisposable
                     found = file.Id;
                 }
             }
-            var reply = found is null ? new(index, null, "object-not-found", indexed, usedBulk) :
+            return found is null ? new(index, null, "object-not-found", indexed, usedBulk) :
                 ReadResource(index, found) with { IndexedObjects = indexed, UsedBulk = usedBulk };
-            return reply;
         }
         catch (COMException) { return new(index, null, "device-error"); }
     }
@@ -187,8 +186,8 @@ internal sealed class WpdVideoThumbnailReader : IDisposable
             {
                 var name = ReadFolderName(child);
                 if (name.Equals("DCIM", StringComparison.OrdinalIgnoreCase))
-                    foreach (var alias in ReadIds(child, 96) ?? [])
-                        result.Add(new(alias, ReadFolderName(alias)));
+                    foreach (var subfolder in ReadIds(child, 96) ?? [])
+                        result.Add(new(subfolder, ReadFolderName(subfolder)));
                 else if (name.Length > 0)
                     result.Add(new(child, name));
             }
